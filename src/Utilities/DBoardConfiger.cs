@@ -138,7 +138,7 @@ namespace PelteTor.Service.Utilities
                             , 10 + 90 * i / boards.Count));
                         _DBoard.DeInit();
                     }
-
+                    callback(SetModelSuccess(info, "全部模块配置完成"));
                 }
                 catch (Exception e)
                 {
@@ -172,6 +172,17 @@ namespace PelteTor.Service.Utilities
             info.Information = msg;
             info.IsUpdating = false;
             info.Result = false;
+            return info;
+        }
+        /// <summary>
+        /// Marks the shared info as finished and successful, at 100 percent.
+        /// </summary>
+        private UpgradeInfo SetModelSuccess(UpgradeInfo info, string msg)
+        {
+            info.Information = msg;
+            info.Percent = 100;
+            info.IsUpdating = false;
+            info.Result = true;
             return info;
         }
         private UpgradeInfo SetModelMsg(UpgradeInfo info,string msg,int percent)
