@@ -17,4 +17,5 @@ mariadb -e "create user if not exists 'tester'@'127.0.0.1' identified by 'tester
             grant all on testerdata.* to 'tester'@'127.0.0.1';
             grant all on testerdata.* to 'tester'@'localhost';"
 
+dotnet build example
 dotnet test tests/PelteTor.Service.Tests
