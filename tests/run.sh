@@ -3,6 +3,7 @@
 # test user, then builds everything and runs all tests. Everything stays on 127.0.0.1.
 set -euo pipefail
 cd "$(dirname "$0")/.."
+export PATH="$PATH:/usr/sbin:/sbin"
 
 if ! command -v mariadbd >/dev/null 2>&1; then
     apt-get update
