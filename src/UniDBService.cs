@@ -77,21 +77,21 @@ namespace PelteTor.Service
                 string preSN = SEPC.SNHeader[(int)snheader] + str + hexmonth;
 
                 //获取数据库中的最大SN
-                string strCmd = string.Format("select max(SN) from {0} where SN like @preSN", DBData.ModuleTable);
+                string strCmd = string.Format("select SN from {0} where SN like @preSN order by char_length(SN) desc, SN desc limit 1", DBData.ModuleTable);
 
 
-                // The LIKE pattern is the prefix plus '%', so max(SN) only looks at serials from
-                // this header, year and month. It also counts rows whose ValidFlag is 'F'.
+                // The LIKE pattern is the prefix plus '%', so only serials from this header, year
+                // and month are looked at. It also counts rows whose ValidFlag is 'F'. Longer
+                // serials sort first, so "…1000" ranks above "…999".
                 DataSet ds = _dbCom.GetDataSet(CommandType.Text, strCmd, new MySqlParameter[] { new MySqlParameter("@preSN", preSN + "%") });
-                // max() over no matching rows still returns one row holding NULL, so this branch
-                // is rare. The length check below covers the NULL case.
+                // No serial of this month yet: the month starts at 001.
                 if (ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
                 {
                     return preSN + "001";
                 }
                 string ID = ds.Tables[0].Rows[0][0].ToString();
-                // A NULL max becomes an empty string here, which is shorter than the prefix, so
-                // the month starts again at 001.
+                // A value shorter than the prefix holds no counter, so the month starts again at
+                // 001.
                 if (ID.Length < preSN.Length)
                 {
                     return preSN + "001";
@@ -102,8 +102,7 @@ namespace PelteTor.Service
                 int sernumber = Convert.ToInt32(ID);
                 sernumber = sernumber + 1;
                 // Format "000" pads to three digits but does not cap them. After 999 the counter
-                // becomes four digits, and the string compare in max() then ranks "1000" below
-                // "999".
+                // becomes four digits, which the query above ranks by length.
                 return preSN + sernumber.ToString("000");
 
             }
@@ -453,9 +452,8 @@ namespace PelteTor.Service
                 int testCodeId=Convert.ToInt32( ds.Tables[0].Rows[0][0].ToString());
 
 
-                // Result is ordered as stored. If the column is text, "9" sorts above "10", so the
-                // top row is the greatest string, not always the greatest number.
-                strCmd = $"select Result FROM {DBData.TestDataTable} where TestCodeID={testCodeId} order by Result desc limit 1";
+                // Result is text, so it is ordered as a number: "10" sorts above "9".
+                strCmd = $"select Result FROM {DBData.TestDataTable} where TestCodeID={testCodeId} order by cast(Result as signed) desc limit 1";
                 ds = _dbCom.GetDataSet(CommandType.Text, strCmd, null);
                 if (ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
                 {

@@ -67,6 +67,10 @@ namespace PelteTor.Service.CmdTool
         /// </summary>
         CmdToolClient _client = new CmdToolClient();
         /// <summary>
+        /// 自动发送运行标志的锁
+        /// </summary>
+        readonly object _autoSendLock = new object();
+        /// <summary>
         /// 选择的指令列表名称
         /// </summary>
         string _selectedCmdFile = "";
@@ -273,11 +277,13 @@ namespace PelteTor.Service.CmdTool
         {
             try
             {
-                // Guards against a second concurrent run. The flag is set inside the new thread,
-                // so two StartAutoSend calls close together can both pass this check before either
-                // sets it.
-                if (_status.IsAutoSending) return;
-                _status.IsAutoSending = true;
+                // Guards against a second concurrent run. The flag is checked and set under one
+                // lock, so of two StartAutoSend calls close together only one runs.
+                lock (_autoSendLock)
+                {
+                    if (_status.IsAutoSending) return;
+                    _status.IsAutoSending = true;
+                }
                 _status.ProgressSending = 0;
                 do
                 {
@@ -287,24 +293,25 @@ namespace PelteTor.Service.CmdTool
                     for (int i = 0; i < _cmdList.Cmds.Count; i++)
                     {
                         if (!_status.IsAutoSending) break;
+                        string mesg = _cmdList.Cmds[i].Mesg;
                         if (!string.IsNullOrWhiteSpace(_status.ComID)
-                            && (_cmdList.Cmds[i].Mesg.Length >= 2)
-                            && (_cmdList.Cmds[i].Mesg[0] == 'D'))
+                            && (mesg.Length >= 2)
+                            && (mesg[0] == 'D'))
                         {
                             // When a ComID is set, the first two characters of any message
                             // starting with 'D' are replaced by the ComID. Example: ComID "A3"
-                            // turns "D1 RUN" into "A3 RUN". The result is written back into the
-                            // loaded list, so later passes and later runs see the rewritten text.
-                            _cmdList.Cmds[i].Mesg = _status.ComID
-                            + _cmdList.Cmds[i].Mesg.Substring(2, _cmdList.Cmds[i].Mesg.Length - 2);
+                            // turns "D1 RUN" into "A3 RUN". Only the text sent changes; the
+                            // loaded list keeps its messages for later passes and later runs.
+                            mesg = _status.ComID
+                            + mesg.Substring(2, mesg.Length - 2);
                         }
-                        string send = "[发送]" + _cmdList.Cmds[i].Mesg;
+                        string send = "[发送]" + mesg;
                         // Progress is integer percent and is raised before the send. With 3
                         // commands it reads 33, 66, 100, so it can show 100 while the last reply
                         // is still awaited.
                         _status.ProgressSending = (i + 1) * 100 / _cmdList.Cmds.Count;
                         ShowMsg(send);
-                        var nRet = _client.SendData(_cmdList.Cmds[i].Mesg, _cmdList.Cmds[i].WaitTime);
+                        var nRet = _client.SendData(mesg, _cmdList.Cmds[i].WaitTime);
                         // A missed reply counts as a fault only when the command waited for one;
                         // commands with WaitTime 0 are sent without waiting and never add to
                         // FaultCount.
@@ -492,9 +499,9 @@ namespace PelteTor.Service.CmdTool
             }
             else
             {
-                // A message shorter than 5 characters that contains a separator keeps only its
-                // first two characters. A message of one character throws here.
-                if (strSend.Length < 5) return strSend.Substring(0, 2);
+                // A message shorter than 5 characters, or whose separator comes before index 4,
+                // keeps only its first two characters. A message of one character throws here.
+                if (strSend.Length < 5 || pos < 4) return strSend.Substring(0, 2);
                 else return strSend.Substring(0, 2) + strSend.Substring(4, pos - 4);
             }
         }

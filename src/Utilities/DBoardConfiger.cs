@@ -121,8 +121,13 @@ namespace PelteTor.Service.Utilities
                         // as it was.
                         _DBoard.DStatus.Configs["Device"] = model;
                         // CalInit is sent before the CalText lines, so the whole config is
-                        // rewritten starting from this command.
-                        _DBoard.SendData(board + "..00CalInit", 3000);
+                        // rewritten starting from this command. A command left unanswered fails
+                        // the job.
+                        if (string.IsNullOrEmpty(_DBoard.SendData(board + "..00CalInit", 3000)))
+                        {
+                            callback(SetModelFailed(info, "初始化" + board + "模块配置失败"));
+                            return;
+                        }
                         int cnt = 0;
                         // Integer division; with 4 modules seg is 22, so per-setting progress
                         // inside a module advances in steps of 22/count.
@@ -131,7 +136,11 @@ namespace PelteTor.Service.Utilities
                         {
                             callback(SetModelMsg(info, $"{board}模块配置:{it.Key}={it.Value}"
                                 , 10 + 90 * i / boards.Count + cnt*seg/(_DBoard.DStatus.Configs.Count)));
-                            _DBoard.SendData($"{board}..00CalText {it.Key}={it.Value}", 3000);
+                            if (string.IsNullOrEmpty(_DBoard.SendData($"{board}..00CalText {it.Key}={it.Value}", 3000)))
+                            {
+                                callback(SetModelFailed(info, $"{board}模块配置{it.Key}失败"));
+                                return;
+                            }
                             cnt++;
                         }
                         callback(SetModelMsg(info, $"{board}模块配置完成"

@@ -116,17 +116,19 @@ namespace PelteTor.Service.Tests
             _tool.SelectedCmdFile = "NoSuchList";
             _tool.CurCmdList.Cmds.AddRange(new[]
             {
-                // Rewritten to D2; its answer arrives while the next command waits, and is not
-                // taken for that one.
+                // Sent as D2 while the list keeps D1; its answer arrives while the next command
+                // waits, and is not taken for that one.
                 new CmdItem { Mesg = "D1..00CalRead", WaitTime = 0 },
                 new CmdItem { Mesg = "E9..00Ping", WaitTime = 800 },
                 new CmdItem { Mesg = "C0..00XID", WaitTime = 2000 },
                 new CmdItem { Mesg = "E9..00Ping", WaitTime = 0, Interval = 100 },
+                // Its space comes before index 4.
+                new CmdItem { Mesg = "E9 Ping", WaitTime = 0 },
             });
             _tool.StartAutoSend("D2");
             WaitFor("------自动发送结束--------");
 
-            Assert.Equal("D2..00CalRead", _tool.CurCmdList.Cmds[0].Mesg);
+            Assert.Equal("D1..00CalRead", _tool.CurCmdList.Cmds[0].Mesg);
             Instrument.WaitFor(_messages, m => m.StartsWith("[接收]D2..00CalRead Device="));
             Assert.Equal(1, _tool.Status.FaultCount);
             Assert.Equal(100, _tool.Status.ProgressSending);

@@ -75,6 +75,9 @@ namespace PelteTor.Service.Tests
             Assert.Equal(prefix + "001", _db.GetNewModelSN(SEPC.SN_HEADER.Module));
             Assert.True(_db.InsertModuleData(new DBModuleData { SN = prefix + "041" }));
             Assert.Equal(prefix + "042", _db.GetNewModelSN(SEPC.SN_HEADER.Module));
+            Assert.True(_db.InsertModuleData(new DBModuleData { SN = prefix + "999" }));
+            Assert.True(_db.InsertModuleData(new DBModuleData { SN = prefix + "1000" }));
+            Assert.Equal(prefix + "1001", _db.GetNewModelSN(SEPC.SN_HEADER.Module));
         }
 
         [Fact]
@@ -200,9 +203,9 @@ namespace PelteTor.Service.Tests
 
             Assert.Equal(-1, _db.GetMaxOneNetId());
             int code = AddSpec("TSP510019", 19);
-            Assert.True(AddResult("OneNet", 1, code, "5"));
-            Assert.True(AddResult("OneNet", 1, code, "6"));
-            Assert.Equal(6, _db.GetMaxOneNetId());
+            Assert.True(AddResult("OneNet", 1, code, "9"));
+            Assert.True(AddResult("OneNet", 1, code, "10"));
+            Assert.Equal(10, _db.GetMaxOneNetId());
         }
 
         [Fact]
