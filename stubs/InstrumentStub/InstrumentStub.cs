@@ -1,6 +1,7 @@
 // Stand-in for the instrument, a device that is not here: a plain TCP server on 127.0.0.1 that
-// answers the instrument protocol of shared/design.md from its own state (a controller C0 and
-// its modules, each with a small configuration). It is not the instrument's firmware.
+// answers the instrument protocol (one message a line, as ClientInterface sends it) from its
+// own state (a controller C0 and its modules, each with a small configuration). It is not the
+// instrument's firmware.
 using System;
 using System.Collections.Generic;
 using System.IO;
