@@ -27,7 +27,7 @@ namespace PelteTor.Service
         }
         public bool HasInit()
         {
-            return _dbCom == null ? false : true;
+            return _dbCom != null;
         }
 
         public bool Init(string ip, string usr, string pswd)
@@ -280,7 +280,7 @@ namespace PelteTor.Service
 
                 // TestID and TestCodeID are written as numbers into the SQL text, not passed as
                 // parameters.
-                string strCmd = string.Format(@"insert into {0} (ModuleSN, TestID, TestCodeID,PassFail,Result, FixtureName, Comments,ValidFlag) 
+                strCMD = string.Format(@"insert into {0} (ModuleSN, TestID, TestCodeID,PassFail,Result, FixtureName, Comments,ValidFlag) 
                             values (@ModuleSN, {1}, {2}, @PassFail, @Result, @FixtureName, @Comments, @ValidFlag)", DBData.TestDataTable,
                     mTestData.TestID, mTestData.TestCodeID);
                 MySqlParameter[] pars = new MySqlParameter[]
@@ -292,7 +292,7 @@ namespace PelteTor.Service
                     new MySqlParameter("@Comments", mTestData.Comments),
                     new MySqlParameter("@ValidFlag", mTestData.ValidFlag)
                 };
-                if (_dbCom.ExecuteNonQuery(CommandType.Text, strCmd, pars) < 0)
+                if (_dbCom.ExecuteNonQuery(CommandType.Text, strCMD, pars) < 0)
                 {
                     return false;
                 }
