@@ -485,7 +485,7 @@ namespace PelteTor.Service
         /// <returns></returns>
         public List<OneNetCfg> GetValidOneNetList()
         {
-            List<OneNetCfg> msv = new List<OneNetCfg>();
+            List<OneNetCfg> list = new List<OneNetCfg>();
             try
             {
                 // TestCodeID 1 is used here as a device list, and GetCalibList reads the same code
@@ -494,20 +494,20 @@ namespace PelteTor.Service
                 DataSet ds = _dbCom.GetDataSet(CommandType.Text, strCmd, null);
                 if (ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
                 {
-                    return msv;
+                    return list;
                 }
                 for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                 {
                     OneNetCfg one=new OneNetCfg();
                     one.DeviceID = ds.Tables[0].Rows[i][0].ToString();
                     one.AuthKey = ds.Tables[0].Rows[i][1].ToString();
-                    msv.Add(one);
+                    list.Add(one);
                 }
-                return msv;
+                return list;
             }
             catch
             {
-                return msv;
+                return list;
             }
         }
 
@@ -543,7 +543,7 @@ namespace PelteTor.Service
         /// <returns></returns>
         public List<string> GetValidSLKeys()
         {
-            List<string> msv = new List<string>();
+            List<string> list = new List<string>();
             try
             {
                 // TestCodeID 0 holds the SL keys, one per Result.
@@ -551,17 +551,17 @@ namespace PelteTor.Service
                 DataSet ds = _dbCom.GetDataSet(CommandType.Text, strCmd, null);
                 if (ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
                 {
-                    return msv;
+                    return list;
                 }
                 foreach (DataRow dr in ds.Tables[0].Rows)
                 {
-                    msv.Add(dr[0].ToString());
+                    list.Add(dr[0].ToString());
                 }
-                return msv;
+                return list;
             }
             catch
             {
-                return msv;
+                return list;
             }
         }
 
