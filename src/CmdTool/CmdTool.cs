@@ -143,8 +143,7 @@ namespace PelteTor.Service.CmdTool
                     ShowMsg($"Connect to ({_status.IP}:{_status.Port}) failed");
                     break;
                 case CmdToolClientCmdID.ReceiveData:
-                    string recv = "[接收]" + arg;
-                    ShowMsg(recv);
+                    ShowMsg("[接收]" + arg);
                     break;
                 default:
                     break;
@@ -240,8 +239,7 @@ namespace PelteTor.Service.CmdTool
             try
             {
                 _status.ComID = comID;
-                string send = "[发送]" + msg;
-                ShowMsg(send);
+                ShowMsg("[发送]" + msg);
                 // A wait time of 0 sends without waiting for a reply.
                 _client.SendData(msg, 0);
             }
@@ -305,12 +303,11 @@ namespace PelteTor.Service.CmdTool
                             mesg = _status.ComID
                             + mesg.Substring(2, mesg.Length - 2);
                         }
-                        string send = "[发送]" + mesg;
                         // Progress is integer percent and is raised before the send. With 3
                         // commands it reads 33, 66, 100, so it can show 100 while the last reply
                         // is still awaited.
                         _status.ProgressSending = (i + 1) * 100 / _cmdList.Cmds.Count;
-                        ShowMsg(send);
+                        ShowMsg("[发送]" + mesg);
                         var nRet = _client.SendData(mesg, _cmdList.Cmds[i].WaitTime);
                         // A missed reply counts as a fault only when the command waited for one;
                         // commands with WaitTime 0 are sent without waiting and never add to
