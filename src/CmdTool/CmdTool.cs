@@ -308,11 +308,11 @@ namespace PelteTor.Service.CmdTool
                         // is still awaited.
                         _status.ProgressSending = (i + 1) * 100 / _cmdList.Cmds.Count;
                         ShowMsg("[发送]" + mesg);
-                        var nRet = _client.SendData(mesg, _cmdList.Cmds[i].WaitTime);
+                        var rsp = _client.SendData(mesg, _cmdList.Cmds[i].WaitTime);
                         // A missed reply counts as a fault only when the command waited for one;
                         // commands with WaitTime 0 are sent without waiting and never add to
                         // FaultCount.
-                        if (string.IsNullOrEmpty(nRet) && _cmdList.Cmds[i].WaitTime > 0)
+                        if (string.IsNullOrEmpty(rsp) && _cmdList.Cmds[i].WaitTime > 0)
                             _status.FaultCount++;
                         if (_cmdList.Cmds[i].Interval > 0)
                             Thread.Sleep(_cmdList.Cmds[i].Interval);
