@@ -125,7 +125,7 @@ namespace PelteTor.Service.CmdTool
                 _usrCfg = mConfig.ReadCfgFromXml<CmdToolUsrCfg>(true);
                 _devList = mConfig.XmlRead<DeviceList>(mConfig.GetRootPath() + _usrCfg.DevListPath, true);
                 RefreshCmdFile();
-                RefreshCmdList();
+                RefreshCmdShortCut();
             }
             catch (Exception ex)
             {
@@ -388,7 +388,7 @@ namespace PelteTor.Service.CmdTool
         /// <summary>
         /// 刷新指令快捷列表文件
         /// </summary>
-        void RefreshCmdList()
+        void RefreshCmdShortCut()
         {
             try
             {
