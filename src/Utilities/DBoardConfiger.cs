@@ -33,7 +33,7 @@ namespace PelteTor.Service.Utilities
             {
                 return;
             }
-            await System.Threading.Tasks.Task.Run(() =>
+            await Task.Run(() =>
             {
                 // One UpgradeInfo instance is mutated and passed to every callback, so a receiver
                 // that keeps the reference sees later changes.
